@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
-using NorleZo.Cloud.Shared;
 using NorleZo.Common.Validation;
 using NorleZo.Fiscalisation;
 using NorleZo.Fiscalisation.Cloud;

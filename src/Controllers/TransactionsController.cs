@@ -1,17 +1,12 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
-using NorleZo.Common.Exceptions;
 using NorleZo.Fiscalisation;
 using NorleZo.Fiscalisation.Crypto;
-using NorleZo.Fiscalisation.Document;
-using NorleZo.Fiscalisation.Event;
-using NorleZo.Fiscalisation.Exceptions;
 using NorleZo.Fiscalisation.Implementation;
 using NorleZo.Fiscalisation.Model;
 using NorleZo.Fiscalisation.Model.AuditLog;
 using NorleZo.Fiscalisation.Model.Document;
-using NorleZo.Fiscalisation.QueueManagement;
 using NorleZo.Fiscalisation.Storage;
 using System.ComponentModel.DataAnnotations;
 
