@@ -51,7 +51,9 @@ namespace NorleZo.FiscalService.Tests
             var response = await Send(method, path, body);
             var text = await response.Content.ReadAsStringAsync();
             Assert.True(response.IsSuccessStatusCode, $"{method} {path}: {(int)response.StatusCode} {text}");
-            return text == "" ? JValue.CreateNull() : JToken.Parse(text);
+            if (response.Content.Headers.ContentType?.MediaType != "application/json") return new JValue(text);
+            // Dates stay text, as the service wrote them.
+            return JsonConvert.DeserializeObject<JToken>(text, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None })!;
         }
 
         public async Task<Guid> CreateClient(string licenseConsumerId = PortugueseConsumer, string terminalNumber = "T1")
