@@ -19,26 +19,27 @@ namespace NorleZo.Fiscalisation
     public class TrustedFiscalModule : TrustedFiscalModuleBase
     {
         private readonly ConfigurationProviderBase configurationProvider;
+        private readonly TrustedFiscalModulePortugal portugal;
 
         public TrustedFiscalModule(FiscalClient fiscalClient, ConfigurationProviderBase configurationProvider)
             : base(fiscalClient, new FiscalStorageProvider(Path.Combine(configurationProvider.DataFolder, fiscalClient.UniqueClientId.ToString())), new PrinterDevice())
         {
             this.configurationProvider = configurationProvider;
-            ModulImplementation = fiscalClient.FiscalCountry == "PT" ? new TrustedFiscalModulePortugal(FiscalClient, FiscalStorageProvider, Printer) : this;
+            portugal = new TrustedFiscalModulePortugal(FiscalClient, FiscalStorageProvider, Printer);
         }
 
         /// <summary>
-        /// The country implementation: a TrustedFiscalModulePortugal for a Portuguese client, else
-        /// this module itself.
+        /// The country implementation: a TrustedFiscalModulePortugal while the client is Portuguese,
+        /// also after a move, else this module itself.
         /// </summary>
-        public TrustedFiscalModuleBase ModulImplementation { get; }
+        public TrustedFiscalModuleBase ModulImplementation => FiscalClient.FiscalCountry == "PT" ? portugal : this;
 
         private DocumentStorageProvider Documents => FiscalStorageProvider.DocumentStorageProvider;
 
         public void SetCloudCredentials(string cloudApiKey, string cloudApiSecret)
         {
-            CloudApiKey = ModulImplementation.CloudApiKey = cloudApiKey;
-            CloudApiSecret = ModulImplementation.CloudApiSecret = cloudApiSecret;
+            CloudApiKey = portugal.CloudApiKey = cloudApiKey;
+            CloudApiSecret = portugal.CloudApiSecret = cloudApiSecret;
         }
 
         /// <summary>
