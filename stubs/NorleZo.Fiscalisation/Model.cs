@@ -31,8 +31,7 @@ namespace NorleZo.Fiscalisation.Model
 
     public enum PaperState
     {
-        Ok,
-        Empty
+        Ok
     }
 }
 
