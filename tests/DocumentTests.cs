@@ -184,7 +184,7 @@ namespace NorleZo.FiscalService.Tests
             var path = $"transactions/document/{clientId}";
 
             Assert.Equal(HttpStatusCode.OK, (await service.Send(HttpMethod.Head, $"{path}/id/{receipt["documentId"]}")).StatusCode);
-            Assert.Equal(HttpStatusCode.BadRequest, (await service.Send(HttpMethod.Head, $"{path}/id/none")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await service.Send(HttpMethod.Head, $"{path}/id/none")).StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await service.Send(HttpMethod.Head, $"{path}/{receipt["documentGuid"]}")).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await service.Send(HttpMethod.Head, $"{path}/{Guid.NewGuid()}")).StatusCode);
         }

@@ -527,12 +527,12 @@ namespace NorleZo.FiscalService.Base.Controllers
             var module = (TrustedFiscalModuleBase)FiscalModuleCache.GetTrustedFiscalModule(clientId);
             if (module != null)
             {
-                // This maps the lookup to status codes: 200 when the document exists, 400 when it
-                // does not, and 404 when no module was resolved.
-                return module.FiscalStorageProvider.DocumentStorageProvider.DocumentExists(documentId, daysBack) ? Ok() : BadRequest();
+                // This maps the lookup to status codes: 200 when the document exists, 404 when it
+                // does not, and 400 when no module was resolved.
+                return module.FiscalStorageProvider.DocumentStorageProvider.DocumentExists(documentId, daysBack) ? Ok() : NotFound();
             }
 
-            return NotFound();
+            return BadRequest();
         }
 
         /// <summary>
