@@ -88,9 +88,7 @@ namespace NorleZo.FiscalService.Base.Controllers
         {
             if (clientId == Guid.Empty) throw new ArgumentNullException(nameof(clientId));
 
-            // The module is used through its concrete type because the error-document operations
-            // are called on TrustedFiscalModule.
-            TrustedFiscalModule module = (TrustedFiscalModule)FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            TrustedFiscalModule module = FiscalModuleCache.GetTrustedFiscalModule(clientId);
 
             return module.GetErrorDocuments(onlyAsync);
         }
@@ -105,7 +103,7 @@ namespace NorleZo.FiscalService.Base.Controllers
             if (clientId == Guid.Empty) throw new ArgumentNullException(nameof(clientId));
             if (documentGuid == Guid.Empty) throw new ArgumentNullException(nameof(documentGuid));
 
-            TrustedFiscalModule module = (TrustedFiscalModule)FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            TrustedFiscalModule module = FiscalModuleCache.GetTrustedFiscalModule(clientId);
 
             module.CancelErrorDocument(documentGuid);
         }
@@ -122,7 +120,7 @@ namespace NorleZo.FiscalService.Base.Controllers
             if (documentGuid == Guid.Empty) throw new ArgumentNullException(nameof(documentGuid));
             if (user == null) throw new ArgumentNullException(nameof(user));
 
-            TrustedFiscalModule module = (TrustedFiscalModule)FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            TrustedFiscalModule module = FiscalModuleCache.GetTrustedFiscalModule(clientId);
 
             // daysBack and reprintType are forwarded unchanged, including the default of -1. The
             // reason is not checked here even though the summary requires one.
@@ -243,7 +241,7 @@ namespace NorleZo.FiscalService.Base.Controllers
         {
             if (clientId == Guid.Empty) throw new ArgumentNullException(nameof(clientId));
 
-            var module = (TrustedFiscalModule)FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            var module = FiscalModuleCache.GetTrustedFiscalModule(clientId);
 
             // The module is resolved and checked for null before the display call, so an unknown
             // client is reported as KeyNotFoundException.
@@ -265,7 +263,7 @@ namespace NorleZo.FiscalService.Base.Controllers
         {
             if (clientId == Guid.Empty) throw new ArgumentNullException(nameof(clientId));
 
-            var module = (TrustedFiscalModule)FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            var module = FiscalModuleCache.GetTrustedFiscalModule(clientId);
 
             if (module == null) throw new KeyNotFoundException($"Fiscal client with id {clientId} does not exist.");
 
@@ -286,7 +284,7 @@ namespace NorleZo.FiscalService.Base.Controllers
         {
             if (clientId == Guid.Empty) throw new ArgumentNullException(nameof(clientId));
 
-            var module = (TrustedFiscalModule)FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            var module = FiscalModuleCache.GetTrustedFiscalModule(clientId);
 
             if (module == null) throw new KeyNotFoundException($"Fiscal client with id {clientId} does not exist.");
 
@@ -322,7 +320,7 @@ namespace NorleZo.FiscalService.Base.Controllers
             // set by the module.
             if (!string.IsNullOrEmpty(auditLogEntry.Signature)) throw new ArgumentException("It is not allowed to set signature when adding audit log.");
 
-            var module = (TrustedFiscalModule)FiscalModuleCache.GetTrustedFiscalModule(auditLogEntry.UniqueClientId);
+            var module = FiscalModuleCache.GetTrustedFiscalModule(auditLogEntry.UniqueClientId);
 
             if (module == null) throw new InvalidOperationException($"Fiscal client with id {auditLogEntry.UniqueClientId} does not exist.");
 
@@ -349,7 +347,7 @@ namespace NorleZo.FiscalService.Base.Controllers
         {
             if (auditLogEntry == null) throw new ArgumentNullException(nameof(auditLogEntry));
 
-            var module = (TrustedFiscalModule)FiscalModuleCache.GetTrustedFiscalModule(auditLogEntry.UniqueClientId);
+            var module = FiscalModuleCache.GetTrustedFiscalModule(auditLogEntry.UniqueClientId);
 
             if (module == null) throw new InvalidOperationException($"Fiscal client with id {auditLogEntry.UniqueClientId} does not exist.");
 
@@ -366,7 +364,7 @@ namespace NorleZo.FiscalService.Base.Controllers
         {
             if (clientId == Guid.Empty) throw new ArgumentNullException(nameof(clientId));
 
-            var module = (TrustedFiscalModule)FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            var module = FiscalModuleCache.GetTrustedFiscalModule(clientId);
 
             if (module == null) throw new InvalidOperationException($"Fiscal client with id {clientId} does not exist.");
 
@@ -384,7 +382,7 @@ namespace NorleZo.FiscalService.Base.Controllers
             if (clientId == Guid.Empty) throw new ArgumentNullException(nameof(clientId));
             if (documentGuid == Guid.Empty) throw new ArgumentNullException(nameof(documentGuid));
 
-            var module = (TrustedFiscalModuleBase)FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            var module = FiscalModuleCache.GetTrustedFiscalModule(clientId);
             // If the module is null, null is returned. ASP.NET Core MVC turns a null object result
             // into 204 No Content by default, and the same applies to the other fetch actions
             // below.
@@ -406,7 +404,7 @@ namespace NorleZo.FiscalService.Base.Controllers
             if (clientId == Guid.Empty) throw new ArgumentNullException(nameof(clientId));
             if (string.IsNullOrEmpty(documentId)) throw new ArgumentNullException(nameof(documentId));
 
-            var module = (TrustedFiscalModuleBase)FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            var module = FiscalModuleCache.GetTrustedFiscalModule(clientId);
             if (module != null)
             {
                 return module.FiscalStorageProvider.DocumentStorageProvider.GetDocument(documentId, daysBack);
@@ -424,7 +422,7 @@ namespace NorleZo.FiscalService.Base.Controllers
         {
             if (clientId == Guid.Empty) throw new ArgumentNullException(nameof(clientId));
 
-            var module = (TrustedFiscalModuleBase)FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            var module = FiscalModuleCache.GetTrustedFiscalModule(clientId);
             if (module != null)
             {
                 // true is passed to GetLastDocument. Its meaning is defined by the storage
@@ -444,7 +442,7 @@ namespace NorleZo.FiscalService.Base.Controllers
         {
             if (clientId == Guid.Empty) throw new ArgumentNullException(nameof(clientId));
 
-            var module = (TrustedFiscalModuleBase)FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            var module = FiscalModuleCache.GetTrustedFiscalModule(clientId);
             if (module != null)
             {
                 return module.FiscalStorageProvider.DocumentStorageProvider.GetDocument(fiscalDocumentNr, daysBack);
@@ -464,7 +462,7 @@ namespace NorleZo.FiscalService.Base.Controllers
             if (clientId == Guid.Empty) throw new ArgumentNullException(nameof(clientId));
             if (documentGuid == Guid.Empty) throw new ArgumentNullException(nameof(documentGuid));
 
-            var module = (TrustedFiscalModuleBase)FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            var module = FiscalModuleCache.GetTrustedFiscalModule(clientId);
             if (module != null)
             {
                 // A null result can also mean the document is still being processed, not only that
@@ -486,7 +484,7 @@ namespace NorleZo.FiscalService.Base.Controllers
             if (clientId == Guid.Empty) throw new ArgumentNullException(nameof(clientId));
             if (string.IsNullOrEmpty(documentId)) throw new ArgumentNullException(nameof(documentId));
 
-            var module = (TrustedFiscalModuleBase)FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            var module = FiscalModuleCache.GetTrustedFiscalModule(clientId);
             if (module != null)
             {
                 return module.FiscalStorageProvider.DocumentStorageProvider.GetDocumentResponse(documentId, daysBack);
@@ -505,7 +503,7 @@ namespace NorleZo.FiscalService.Base.Controllers
         {
             if (clientId == Guid.Empty) throw new ArgumentNullException(nameof(clientId));
 
-            var module = (TrustedFiscalModuleBase)FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            var module = FiscalModuleCache.GetTrustedFiscalModule(clientId);
             if (module != null)
             {
                 return module.FiscalStorageProvider.DocumentStorageProvider.GetDocumentResponse(fiscalDocumentNr, daysBack);
@@ -524,7 +522,7 @@ namespace NorleZo.FiscalService.Base.Controllers
             if (clientId == Guid.Empty) throw new ArgumentNullException(nameof(clientId));
             if (string.IsNullOrEmpty(documentId)) throw new ArgumentNullException(nameof(documentId));
 
-            var module = (TrustedFiscalModuleBase)FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            var module = FiscalModuleCache.GetTrustedFiscalModule(clientId);
             if (module != null)
             {
                 // This maps the lookup to status codes: 200 when the document exists, 404 when it
@@ -545,7 +543,7 @@ namespace NorleZo.FiscalService.Base.Controllers
             if (clientId == Guid.Empty) throw new ArgumentNullException(nameof(clientId));
             if (documentGuid == Guid.Empty) throw new ArgumentNullException(nameof(documentGuid));
 
-            var module = (TrustedFiscalModuleBase)FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            var module = FiscalModuleCache.GetTrustedFiscalModule(clientId);
             if (module != null)
             {
                 // This overload maps the lookup to 200 when the document exists, 404 when it does
@@ -565,7 +563,7 @@ namespace NorleZo.FiscalService.Base.Controllers
         {
             if (clientId == Guid.Empty) throw new ArgumentNullException(nameof(clientId));
 
-            var module = (TrustedFiscalModuleBase)FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            var module = FiscalModuleCache.GetTrustedFiscalModule(clientId);
 
             // Both BookDate bounds are inclusive. The response for each document is looked up by
             // its DocumentId only when the sequence is enumerated, which happens at serialization.
