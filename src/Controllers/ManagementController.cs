@@ -497,8 +497,7 @@ public abstract class ManagementController : BaseController
         {
             throw new InvalidOperationException($"Fiscal module for clientId {clientId} does not exist.");
         }
-        List<DebugInfoWriter.DebugInfoModel> debugInfoModels = trustedFiscalModule.GetDebugInfoModels();
-        return debugInfoModels;
+        return trustedFiscalModule.GetDebugInfoModels();
     }
 
     [HttpGet]
@@ -526,7 +525,7 @@ public abstract class ManagementController : BaseController
         // here; without this the result would send an empty file. FileStreamResult takes the
         // stream and disposes it after the response is written, so it is not wrapped in a using
         // block.
-        memoryStream.Seek(0L, SeekOrigin.Begin);
+        memoryStream.Seek(0, SeekOrigin.Begin);
         return new FileStreamResult(memoryStream, "application/octet-stream")
         {
             FileDownloadName = "Debug_Info_" + identifierId + ".zip"
