@@ -246,7 +246,7 @@ public abstract class ManagementController : BaseController
     [Route("clients/id")]
     [HttpGet]
     [Produces("application/json")]
-    [ProducesResponseType(200, Type = typeof(Guid))]
+    [ProducesResponseType(StatusCodes.Status200OK, Type = typeof(Guid))]
     public IActionResult GetClientId([FromQuery] Guid licenseConsumerId, [FromQuery] string storeNumber, [FromQuery] string terminalNumber)
     {
         if (licenseConsumerId == Guid.Empty)
@@ -286,7 +286,7 @@ public abstract class ManagementController : BaseController
     [Route("clients/licenseConsumerId")]
     [HttpGet]
     [Produces("application/json")]
-    [ProducesResponseType(200, Type = typeof(Guid))]
+    [ProducesResponseType(StatusCodes.Status200OK, Type = typeof(Guid))]
     public IActionResult GetLicenseConsumerId([FromQuery] CompanyIdentification.IdentificationType type, [FromQuery] string identification)
     {
         if (string.IsNullOrEmpty(identification))
@@ -311,7 +311,7 @@ public abstract class ManagementController : BaseController
     {
         // Returns 200 whether or not a client with this id existed.
         FiscalModuleManagement.DeleteClient(clientId);
-        return StatusCode(200);
+        return StatusCode(StatusCodes.Status200OK);
     }
 
     [Route("clients")]

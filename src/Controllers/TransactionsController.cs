@@ -330,11 +330,11 @@ namespace NorleZo.FiscalService.Base.Controllers
 
             if (asyncProcessed)
             {
-                return StatusCode(202);
+                return StatusCode(StatusCodes.Status202Accepted);
             }
             else
             {
-                return StatusCode(200);
+                return StatusCode(StatusCodes.Status200OK);
             }
         }
 
