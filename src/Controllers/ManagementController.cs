@@ -265,10 +265,10 @@ public abstract class ManagementController : BaseController
         // Lookup is by the triple of licence consumer, store number and terminal number with
         // exact, case-sensitive string matching. If several clients share the triple, the first in
         // list order wins.
-        Guid? guid = clients.FirstOrDefault((FiscalClient f) => f.LicenseConsumerId == licenseConsumerId && f.StoreNumber == storeNumber && f.TerminalNumber == terminalNumber)?.UniqueClientId;
-        if (guid.HasValue)
+        Guid? clientId = clients.FirstOrDefault((FiscalClient f) => f.LicenseConsumerId == licenseConsumerId && f.StoreNumber == storeNumber && f.TerminalNumber == terminalNumber)?.UniqueClientId;
+        if (clientId.HasValue)
         {
-            return new ObjectResult(guid.Value);
+            return new ObjectResult(clientId.Value);
         }
         return new NotFoundObjectResult("No client found.");
     }
@@ -297,10 +297,10 @@ public abstract class ManagementController : BaseController
         // The first client holding any identification of the given type and value supplies the
         // licence consumer id, so clients sharing an identification are expected to share a
         // consumer.
-        Guid? guid = clients.FirstOrDefault((FiscalClient f) => f.CompanyIdentification.Any((CompanyIdentification a) => a.Type == type && a.Identification == identification))?.LicenseConsumerId;
-        if (guid.HasValue)
+        Guid? licenseConsumerId = clients.FirstOrDefault((FiscalClient f) => f.CompanyIdentification.Any((CompanyIdentification a) => a.Type == type && a.Identification == identification))?.LicenseConsumerId;
+        if (licenseConsumerId.HasValue)
         {
-            return new OkObjectResult(guid.Value);
+            return new OkObjectResult(licenseConsumerId.Value);
         }
         return new NotFoundObjectResult("No license consumer found.");
     }
